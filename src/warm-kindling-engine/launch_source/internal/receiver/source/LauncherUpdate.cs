@@ -110,7 +110,7 @@ static class LauncherUpdate {
         using (Mutex mutex=new Mutex(false,MutexName(root))) {
             bool owned=false; try { try { owned=mutex.WaitOne(waitForTurn ? -1 : 0); } catch (AbandonedMutexException) { owned=true; } if (!owned) return false;
             progress("Checking launcher updates…",0);
-            string origin=testOrigin ?? (Playtest.OnHomeNetwork?"http://192.168.1.229":"https://updates.example");
+            string origin=testOrigin ?? Playtest.Origin;
             string latestPath=Path.Combine(root,"latest.json");
             string envelope;
             try { envelope=Fetch(origin,cancellation); }
@@ -128,7 +128,7 @@ static class LauncherUpdate {
             string executable=Path.Combine(directory,"Godtier.exe"); Atomic(Path.Combine(directory,"release.json"),envelope);
             if (!File.Exists(executable) || new FileInfo(executable).Length!=available.bytes || Playtest.HashFile(executable)!=available.sha256) {
                 string temporaryDownload=executable+".next";
-                string downloadUrl=testOrigin!=null ? testOrigin+new Uri(available.url).AbsolutePath : (Playtest.OnHomeNetwork ? available.url.Replace("https://updates.example","http://192.168.1.229") : available.url);
+                string downloadUrl=testOrigin!=null ? testOrigin+new Uri(available.url).AbsolutePath : available.url.Replace("https://updates.example",Playtest.Origin);
                 try {
                     progress("Updating launcher…",0); Playtest.DownloadArchive(downloadUrl,temporaryDownload,available.bytes,progress,cancellation);
                     if (Playtest.HashFile(temporaryDownload)!=available.sha256) throw new Exception("Launcher download verification failed. The existing launcher is preserved.");
