@@ -10,7 +10,7 @@ using System.Windows.Forms;
 // The launcher's window: the backdrop with the LauncherAtmosphere weather, the install's LauncherState and a button for each action.
 internal sealed class LauncherWindow : Form
 {
-    private const int CrestWidth = 240;
+    private const int CrestWidth = 300;
     private readonly Image backdrop = Art("Backdrop.png"), crest = Art("Crest.png");
     private readonly LauncherAtmosphere atmosphere;
     private readonly Stopwatch clock = Stopwatch.StartNew();
