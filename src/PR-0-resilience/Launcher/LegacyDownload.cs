@@ -67,6 +67,7 @@ internal sealed class LegacyDownload
         catch (ArgumentException) { }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
+        catch (DllNotFoundException) { }
         return null;
     }
 
