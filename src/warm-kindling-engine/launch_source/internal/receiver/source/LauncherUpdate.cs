@@ -86,7 +86,7 @@ static class LauncherUpdate {
         return release;
     }
 
-    static void Atomic(string path, string text) {
+    internal static void Atomic(string path, string text) {
         string next=path+".next"; File.WriteAllText(next,text);
         if (File.Exists(path)) File.Replace(next,path,null); else File.Move(next,path);
     }

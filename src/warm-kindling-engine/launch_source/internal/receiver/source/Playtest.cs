@@ -93,7 +93,7 @@ static class Playtest {
         if (Directory.Exists(version)) { Installation.CheckTree(version); Directory.Delete(version,true); }
         Directory.Move(staging,version);
         string record=Path.Combine(root,"latest-sequence.txt"); long recorded;
-        if (!File.Exists(record) || !long.TryParse(File.ReadAllText(record).Trim(),out recorded) || recorded<release.sequence) { File.WriteAllText(record+".next",release.sequence.ToString()); if (File.Exists(record)) File.Replace(record+".next",record,null); else File.Move(record+".next",record); }
+        if (!File.Exists(record) || !long.TryParse(File.ReadAllText(record).Trim(),out recorded) || recorded<release.sequence) LauncherUpdate.Atomic(record,release.sequence.ToString());
     }
 
     static void VerifyFiles(string game, Release release) {
