@@ -42,8 +42,8 @@ internal sealed class LauncherWindow : Form
     private static void PaintBackdrop(Graphics g, Image backdrop, Image crest, LauncherAtmosphere atmosphere, double elapsed)
     {
         g.DrawImage(backdrop, 0, 0, LauncherAtmosphere.Width, LauncherAtmosphere.Height);
-        g.DrawImage(crest, CrestBounds(crest));
-        atmosphere.PaintReflection(g, CrestBounds(crest), elapsed);
+        RectangleF bounds = CrestBounds(crest);
+        g.DrawImage(crest, bounds); atmosphere.PaintReflection(g, bounds, elapsed);
         atmosphere.PaintLightning(g, elapsed); atmosphere.PaintRain(g, elapsed);
     }
 
