@@ -147,13 +147,18 @@ public sealed class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void AnOlderLauncherReleaseThanTheRecordedOneIsRefused()
+    public void AnOlderLauncherReleaseThanTheRecordedOneIsRefusedAndABadRecordDoesNotEndTheHandoff()
     {
         string launcher = Path.Combine(folder, "launcher.exe"); File.WriteAllText(launcher, "launcher");
         string recorded = Path.Combine(Installation.SettingsRoot, "launcher-updates"); Directory.CreateDirectory(recorded);
         File.WriteAllText(Path.Combine(recorded, "latest.json"), UpdateServer.PublishLauncher(launcher, Web, 2)); UpdateServer.PublishLauncher(launcher, Web, 1);
         var refused = Assert.ThrowsAny<Exception>(() => LauncherUpdate.TryUpdate(delegate { }, CancellationToken.None, server.Origin));
         Assert.Equal("The server offered an older launcher update.", refused.Message);
+        // A handed-off launcher that finds another one running signals ready and cleans up; a cut-off record is no crash.
+        string record = File.ReadAllText(Path.Combine(recorded, "latest.json")); File.WriteAllText(Path.Combine(recorded, "latest.json"), record.Substring(0, record.Length / 2));
+        using (new Mutex(true, @"Local\GodtierPlaytestLauncher-" + Playtest.HashFile(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName)))
+            try { Assert.Equal(0, Run("--launcher-handoff", "0123456789abcdef0123456789abcdef")); } finally { LauncherUpdate.Enabled = false; }
+        Assert.True(File.Exists(Path.Combine(recorded, "ready-0123456789abcdef0123456789abcdef")));
     }
 
     [Fact]

@@ -72,7 +72,7 @@ static class LauncherUpdate {
         Installation.CheckTree(Root);
         using (FileStream stream=new FileStream(path+".next",FileMode.CreateNew,FileAccess.Write)) using (StreamWriter writer=new StreamWriter(stream)) writer.Write(Process.GetCurrentProcess().Id);
         var refresh=LegacyDownload.FromParent(Root); File.Move(path+".next",path); readyToken=null;
-        WaitCallback cleanup=delegate { for (int retry=0; retry<30; retry++) { Thread.Sleep(500); try { if (Cleanup() && (refresh==null || refresh.Refresh(Root))) break; } catch (IOException) {} catch (UnauthorizedAccessException) {} } };
+        WaitCallback cleanup=delegate { for (int retry=0; retry<30; retry++) { Thread.Sleep(500); try { if (Cleanup() && (refresh==null || refresh.Refresh(Root))) break; } catch (IOException) {} catch (UnauthorizedAccessException) {} catch (Exception) { break; } } };
         if (beforeExit) cleanup(null); else ThreadPool.QueueUserWorkItem(cleanup);
     }
 
