@@ -91,9 +91,9 @@ internal sealed class LauncherAtmosphere : IDisposable
             double origin = .025 + .95 * Fraction(strike * .618034 + .21), seed = 3 + strike % 71;
             branches = new PointF[][] { Bolt(origin, seed, 1, .46, 0), Bolt(origin, seed, .79, .66, 1), Bolt(origin, seed, .86, .58, 2) };
         }
-        using (Pen glow = new Pen(Color.FromArgb((int)(58 * light), 186, 154, 242), 8)) using (Pen coreColor = new Pen(Color.FromArgb((int)(247 * light), 247, 234, 255), 2.15f)) using (Pen thin = new Pen(Color.FromArgb((int)(198 * light), 238, 216, 254), 1.2f)) {
+        using (Pen glow = new Pen(Color.FromArgb((int)(58 * light), 186, 154, 242), 8)) using (Pen core = new Pen(Color.FromArgb((int)(247 * light), 247, 234, 255), 2.15f)) using (Pen thin = new Pen(Color.FromArgb((int)(198 * light), 238, 216, 254), 1.2f)) {
             foreach (PointF[] path in branches) g.DrawLines(glow, path);
-            g.DrawLines(coreColor, branches[0]);
+            g.DrawLines(core, branches[0]);
             g.DrawLines(thin, branches[1]); g.DrawLines(thin, branches[2]);
         }
     }
@@ -108,7 +108,7 @@ internal sealed class LauncherAtmosphere : IDisposable
             double jitter = (Hash(cell, seed) + (Hash(cell + 1, seed) - Hash(cell, seed)) * Fraction(path)) * .057 + Math.Abs(Fraction(y * 4.4 + seed) * 2 - 1) * .039 - .045 + (1 - y) * .17;
             if (fork == 1) jitter -= (.79 - y) * .46 - .008 * Math.Sin((.79 - y) * 78);
             if (fork == 2) jitter += (.86 - y) * .56 + .008 * Math.Sin((.86 - y) * 95);
-            points[i] = new PointF((float)(origin * 1280 + jitter * 720), (float)((1 - y) * 720));
+            points[i] = new PointF((float)(origin * Width + jitter * 720), (float)((1 - y) * 720));
         }
         return points;
     }
@@ -157,14 +157,14 @@ internal sealed class LauncherAtmosphere : IDisposable
     private double ReflectionCenter(Bitmap sample, Graphics g, RectangleF bounds, double time)
     {
         g.Clear(Color.Transparent); PaintReflection(g, bounds, time);
-        long alpha = 0, x = 0;
-        for (int y = 0; y < reflection.Height; y += 2) for (int lineX = 0; lineX < reflection.Width; lineX += 2) {
-            int drawn = sample.GetPixel(lineX, y).A;
-            if (mask[y * reflection.Width + lineX] == 0 && drawn > 1) throw new InvalidDataException("The crest reflection escaped its alpha mask.");
-            alpha += drawn; x += (long)drawn * lineX;
+        long alpha = 0, weightedX = 0;
+        for (int y = 0; y < reflection.Height; y += 2) for (int x = 0; x < reflection.Width; x += 2) {
+            int drawn = sample.GetPixel(x, y).A;
+            if (mask[y * reflection.Width + x] == 0 && drawn > 1) throw new InvalidDataException("The crest reflection escaped its alpha mask.");
+            alpha += drawn; weightedX += (long)drawn * x;
         }
         if (alpha < 1000) throw new InvalidDataException("The crest reflection is missing.");
-        return (double)x / alpha;
+        return (double)weightedX / alpha;
     }
     public void Dispose() { reflection.Dispose(); foreach (Pen pen in rainPens) pen.Dispose(); }
 }
