@@ -56,8 +56,8 @@ internal static class Installation
             string name = Path.GetFileName(directory);
             if (!Playtest.IsHash(name) || (File.GetAttributes(directory) & FileAttributes.ReparsePoint) != 0) continue;
             string complete = Path.Combine(directory, "complete"), current = Playtest.CurrentRelease == null ? null : Playtest.CurrentRelease.sha256;
-            bool receipt = File.Exists(complete) && File.ReadAllText(complete).Trim() == name; bool complying = current != null && name == current;
-            if ((receipt || complying) && File.Exists(Path.Combine(directory, "Obtenix", "Obtenix.exe"))) versions.Add(directory);
+            bool receipt = File.Exists(complete) && File.ReadAllText(complete).Trim() == name; bool isCurrent = current != null && name == current;
+            if ((receipt || isCurrent) && File.Exists(Path.Combine(directory, "Obtenix", "Obtenix.exe"))) versions.Add(directory);
         }
         return versions;
     }
