@@ -108,7 +108,7 @@ static class LauncherUpdate {
     public static bool TryUpdate(Action<string,int> progress, CancellationToken cancellation, string testOrigin=null, bool waitForTurn=false) {
         string root=Root; Directory.CreateDirectory(root); Installation.CheckTree(root);
         using (Mutex mutex=new Mutex(false,MutexName(root))) {
-            bool owned=false; try { try { owned=mutex.WaitOne(waitForTurn ? -1 : 0); } catch (AbandonedMutexException) { owned=true; } if (!owned) return false;
+            bool owned=false; try { try { owned=mutex.WaitOne(waitForTurn ? Timeout.Infinite : 0); } catch (AbandonedMutexException) { owned=true; } if (!owned) return false;
             progress("Checking launcher updates…",0);
             string origin=testOrigin ?? Playtest.Origin;
             string latestPath=Path.Combine(root,"latest.json");
