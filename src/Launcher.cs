@@ -27,9 +27,9 @@ static class Program {
                 if (args[0]=="--verify-install" && args.Length==3) { Playtest.ReadManifest(File.ReadAllText(args[1])); Playtest.Verify(args[2]); return 0; }
                 if (args[0]=="--network-test") { Playtest.DetectNetwork(); Console.WriteLine(Playtest.OnHomeNetwork?"HOME_NETWORK":"PUBLIC_HTTPS"); return 0; }
                 if (args[0]=="--latest-test") { if (args.Length==2 && args[1]=="--candidate") Playtest.ManifestPath="/assets/godtier/candidate.json"; Playtest.DetectNetwork(); Playtest.Latest(); Console.WriteLine("LATEST "+Build.Sequence+" "+Build.Hash); return 0; }
-                if (args[0]=="--download-test") { if (args.Length==3 && args[2]=="--candidate") Playtest.ManifestPath="/assets/godtier/candidate.json"; Playtest.Prepare(delegate(string text,int percent){ Console.WriteLine(percent+"% "+text);},(args.Length>=2)?args[1]:null,System.Threading.CancellationToken.None); return 0; }
+                if (args[0]=="--download-test") { if (args.Length==3 && args[2]=="--candidate") Playtest.ManifestPath="/assets/godtier/candidate.json"; Playtest.Prepare(delegate(string text,int percent){ Console.WriteLine(percent+"% "+text);},(args.Length>=2)?args[1]:null,CancellationToken.None); return 0; }
                 if (args[0]=="--index-files" && args.Length==3) { DeltaUpdater.IndexFiles(args[1],args[2],false); return 0; }
-                if (args[0]=="--public-install-test" && args.Length==2) { Playtest.OnHomeNetwork=false; Playtest.ManifestPath="/assets/godtier/candidate.json"; Playtest.Latest(); Playtest.PrepareRelease(delegate(string status,int percent){Console.WriteLine(percent+"% "+status);},args[1],System.Threading.CancellationToken.None,null); return 0; }
+                if (args[0]=="--public-install-test" && args.Length==2) { Playtest.OnHomeNetwork=false; Playtest.ManifestPath="/assets/godtier/candidate.json"; Playtest.Latest(); Playtest.PrepareRelease(delegate(string status,int percent){Console.WriteLine(percent+"% "+status);},args[1],CancellationToken.None,null); return 0; }
                 if (args[0]=="--index-assets" && args.Length==3) { DeltaUpdater.IndexFiles(args[1],args[2],true); return 0; }
                 return 2;
             } catch (Exception ex) { Console.Error.WriteLine(ex.Message); return 1; }

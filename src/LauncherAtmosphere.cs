@@ -24,7 +24,7 @@ internal sealed class LauncherAtmosphere : IDisposable
         mask = new byte[width * height]; pixels = new byte[mask.Length * 4];
         using (Bitmap source = new Bitmap(width, height, PixelFormat.Format32bppArgb)) {
             using (Graphics crestSurface = Graphics.FromImage(source)) { crestSurface.CompositingMode = CompositingMode.SourceCopy; crestSurface.DrawImage(crest, 0, 0, width, height); }
-            System.Drawing.Imaging.BitmapData bits = source.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            BitmapData bits = source.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
             try { Marshal.Copy(bits.Scan0, pixels, 0, pixels.Length); } finally { source.UnlockBits(bits); }
         }
         for (int pixel = 0; pixel < mask.Length; pixel++) {
@@ -134,7 +134,7 @@ internal sealed class LauncherAtmosphere : IDisposable
                 pixels[bgra + 3] = (byte)alpha;
             }
         }
-        System.Drawing.Imaging.BitmapData target = reflection.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppPArgb);
+        BitmapData target = reflection.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppPArgb);
         try { Marshal.Copy(pixels, 0, target.Scan0, pixels.Length); } finally { reflection.UnlockBits(target); }
         g.DrawImage(reflection, bounds);
     }
